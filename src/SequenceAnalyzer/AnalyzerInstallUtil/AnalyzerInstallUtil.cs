@@ -89,10 +89,9 @@ namespace AnalyzerInstallUtil
             }
             else
             {
-                RulesFile rulesFile;
                 foreach (string path in rulesFilePaths)
                 {
-                    rulesFile = Utilities.Analyzer.NewRulesFile();
+                    RulesFile rulesFile = Utilities.Analyzer.NewRulesFile();
                     rulesFile.Path = path;
                     rulesFile.Read();
 
